@@ -13,7 +13,7 @@ namespace OverlayPdfViewer.Core
         {
             get => _opacity;
             // Clamped so the color matrix always receives an alpha factor between 0 and 1.
-            set => _opacity = Math.Clamp(value, 0f, 1f);
+            set => _opacity = Math.Min(Math.Max(value, 0f), 1f);
         }
         public bool Visible { get; set; } = true;
 

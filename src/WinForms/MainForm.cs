@@ -288,7 +288,7 @@ namespace OverlayPdfViewer.WinForms
             // Each wheel notch changes zoom by 10%, e.g. 1.0 to 1.1. The result is clamped so the
             // preview never collapses or grows without bound.
             _zoomFactor += e.Delta > 0 ? 0.1f : -0.1f;
-            _zoomFactor = Math.Clamp(_zoomFactor, 0.1f, 5.0f); // 0.1倍～5倍
+            _zoomFactor = Math.Min(Math.Max(_zoomFactor, 0.1f), 5.0f); // 0.1倍～5倍
 
             ApplyZoom();
         }
