@@ -111,6 +111,8 @@ namespace OverlayPdfViewer.WinForms
                 RefreshComposite();
             };
             _preview.MouseWheel += Preview_MouseWheel;
+            // Mono sends the wheel to the focused control, so the preview takes focus under the pointer.
+            _preview.MouseEnter += (_, _) => _preview.Focus();
             _previewPanel.Controls.Add(_preview);
 
             var rightPanel = new Panel { Dock = DockStyle.Fill };
