@@ -324,15 +324,24 @@ namespace OverlayPdfViewer.WinForms
                 })
                 .ToList();
 
-            Bitmap composite = await Task.Run(() =>
+            Bitmap? composite = null;
+            try
             {
-                return CompositeRenderer.Render(layersCopy);
-            });
+                composite = await Task.Run(() =>
+                {
+                    return CompositeRenderer.Render(layersCopy);
+                });
+            }
+            catch (ArgumentException)
+            {
+                // Nothing is visible: composite stays null.
+            }
 
-            // The previous composite is disposed only after the new one exists, so the preview
-            // always has an image to show.
+            // The previous composite is disposed only after the new one exists, or once nothing is
+            // visible and the preview shows no image.
             _compositeImageRendered?.Dispose();
             _compositeImageRendered = composite;
+            _preview.Image = composite;
             ApplyZoom();
         }
 
