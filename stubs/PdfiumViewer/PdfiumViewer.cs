@@ -18,7 +18,7 @@ namespace PdfiumViewer
     {
         public string Title { get; set; } = "";
         public int PageIndex { get; set; }
-        public IList<PdfBookmark> Children { get; } = new List<PdfBookmark>();
+        public IList<PdfBookmark> Children { get; set; } = new List<PdfBookmark>();
     }
 
     public class PdfDocument : IDisposable
@@ -35,7 +35,8 @@ namespace PdfiumViewer
         private PdfDocument(IntPtr doc)
         {
             _doc = doc;
-            for (int i = 0; i < FPDF_GetPageCount(doc); i++)
+            int pageCount = FPDF_GetPageCount(doc);
+            for (int i = 0; i < pageCount; i++)
             {
                 FPDF_GetPageSizeByIndex(doc, i, out double width, out double height);
                 PageSizes.Add(new SizeF((float)width, (float)height));
@@ -87,10 +88,9 @@ namespace PdfiumViewer
                 var bookmark = new PdfBookmark
                 {
                     Title = Encoding.Unicode.GetString(title).TrimEnd('\0'),
-                    PageIndex = dest == IntPtr.Zero ? -1 : FPDFDest_GetDestPageIndex(_doc, dest)
+                    PageIndex = dest == IntPtr.Zero ? -1 : FPDFDest_GetDestPageIndex(_doc, dest),
+                    Children = ReadBookmarks(bm)
                 };
-                foreach (var child in ReadBookmarks(bm))
-                    bookmark.Children.Add(child);
                 result.Add(bookmark);
             }
             return result;
