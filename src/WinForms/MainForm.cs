@@ -164,8 +164,8 @@ namespace OverlayPdfViewer.WinForms
         {
             using OpenFileDialog dlg = new() { Filter = "PDF|*.pdf" };
             if (dlg.ShowDialog() != DialogResult.OK) return;
-            // The button stays disabled until the final BeginInvoke runs, so a second load cannot
-            // overlap this one.
+            // The button stays disabled until the final BeginInvoke runs, or until a failed load is
+            // reported, so a second load cannot overlap this one.
             _btnOpen.Enabled = false;
             _layers.Clear();
             _list.Items.Clear();
@@ -260,7 +260,17 @@ namespace OverlayPdfViewer.WinForms
                     _btnOpen.Enabled = true;
                     RefreshComposite();
                 });
-            });
+            }).ContinueWith(t =>
+            {
+                if (t.Exception is null) return;
+                // A PDF that fails to load or render skips the final post above, so the list,
+                // the flag and the button are restored here and the error is shown.
+                _list.EndUpdate();
+                _initializing = false;
+                _btnOpen.Enabled = true;
+                MessageBox.Show(this, $"PDF を読み込めませんでした。\n{t.Exception.InnerException!.Message}", "PDF 読み込み",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }, TaskScheduler.FromCurrentSynchronizationContext());
 
         }
 
