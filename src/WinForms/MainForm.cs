@@ -346,6 +346,12 @@ namespace OverlayPdfViewer.WinForms
             {
                 // Nothing is visible: composite stays null.
             }
+            finally
+            {
+                // The clones serve this render only.
+                foreach (var layer in layersCopy)
+                    layer.Bitmap.Dispose();
+            }
 
             // The previous composite is disposed only after the new one exists, or once nothing is
             // visible and the preview shows no image.
