@@ -167,6 +167,9 @@ namespace OverlayPdfViewer.WinForms
             // The button stays disabled until the final BeginInvoke runs, or until a failed load is
             // reported, so a second load cannot overlap this one.
             _btnOpen.Enabled = false;
+            // The layers own their page bitmaps, so the previous PDF's pages are released here.
+            foreach (var layer in _layers)
+                layer.Bitmap.Dispose();
             _layers.Clear();
             _list.Items.Clear();
             _thumbs.Images.Clear();
