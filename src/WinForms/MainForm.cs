@@ -407,12 +407,13 @@ namespace OverlayPdfViewer.WinForms
             // UI 全再生成（確実な方法）
             _list.BeginUpdate();
             // Items are rebuilt from _layers so list indices match the new layer order again.
-            // Thumbnails still map by the original page index.
+            // Thumbnails and labels (with their bookmarks) still map by the original page index.
+            var labels = _list.Items.Cast<ListViewItem>().ToDictionary(i => i.ImageIndex, i => i.Text);
             _list.Items.Clear();
 
             foreach (var layer in _layers)
             {
-                string itemText = $"Page {layer.PageIndex + 1}";
+                string itemText = labels[layer.PageIndex];
                 _list.Items.Add(new ListViewItem(itemText, layer.PageIndex) { Checked = layer.Visible });
             }
 
