@@ -62,6 +62,7 @@ namespace OverlayPdfViewer.WinForms
         private bool _initializing = false;
         private float _zoomFactor = 1.0f;
         private Bitmap? _compositeImageRendered;
+        private int _latestRefresh;
 
         private MenuStrip menuStrip;
         private ToolStripMenuItem helpMenuItem;
@@ -326,6 +327,7 @@ namespace OverlayPdfViewer.WinForms
 
         private async Task RefreshComposite()
         {
+            int refresh = ++_latestRefresh;
             // Clones the visible layers so the background render never touches bitmaps that the UI
             // thread may change or dispose.
             var layersCopy = _layers
@@ -354,6 +356,13 @@ namespace OverlayPdfViewer.WinForms
                 // The clones serve this render only.
                 foreach (var layer in layersCopy)
                     layer.Bitmap.Dispose();
+            }
+
+            // Renders can overlap, so a result that a later refresh has overtaken is dropped.
+            if (refresh != _latestRefresh)
+            {
+                composite?.Dispose();
+                return;
             }
 
             // The previous composite is disposed only after the new one exists, or once nothing is
