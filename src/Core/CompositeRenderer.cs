@@ -19,9 +19,8 @@ namespace OverlayPdfViewer.Core
             if (!visibleLayers.Any())
                 throw new ArgumentException("No visible layer");
 
-            Bitmap baseBmp = (Bitmap)visibleLayers.First().Bitmap.Clone();
+            Bitmap baseBmp = visibleLayers.First().Bitmap;
             Bitmap result = new Bitmap(baseBmp.Width, baseBmp.Height, PixelFormat.Format32bppArgb);
-            baseBmp.Dispose();
 
             using Graphics g = Graphics.FromImage(result);
             g.Clear(Color.Transparent);
@@ -38,7 +37,7 @@ namespace OverlayPdfViewer.Core
                 };
                 attr.SetColorMatrix(matrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
 
-                using var pageBmp = (Bitmap)layer.Bitmap.Clone();
+                Bitmap pageBmp = layer.Bitmap;
                 g.DrawImage(pageBmp,
                     new Rectangle(0, 0, pageBmp.Width, pageBmp.Height),
                     0, 0, pageBmp.Width, pageBmp.Height,
