@@ -182,9 +182,9 @@ namespace OverlayPdfViewer.WinForms
             Task.Run(() =>
             {
                 _pdfMgr.Load(dlg.FileName);
-                var topBookmarks = _pdfMgr.GetBookmarksByLevel();
+                var bookmarksByLevel = _pdfMgr.GetBookmarksByLevel();
 
-                var levelSets = topBookmarks.Values
+                var levelSets = bookmarksByLevel.Values
                     .Select(bms => bms.Select(b => b.level).ToHashSet())
                     .ToList();
 
@@ -214,7 +214,7 @@ namespace OverlayPdfViewer.WinForms
                     var layer = new PageLayer(pageIndex, bmp) { Opacity = 0.5f, Visible = pageIndex == 0 };
 
                     string bookmark = "";
-                    if (topBookmarks.TryGetValue(pageIndex, out var bms))
+                    if (bookmarksByLevel.TryGetValue(pageIndex, out var bms))
                     {
                         if (chosenCommonLevel is int lv)
                         {
