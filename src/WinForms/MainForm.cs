@@ -77,10 +77,6 @@ namespace OverlayPdfViewer.WinForms
                 this.Icon = new Icon(iconPath);
             }
 
-            this.Text = "Overlay PDF Viewer";
-            this.Width = 1200;
-            this.Height = 800;
-
             _list.LargeImageList = _thumbs;
             _list.View = View.LargeIcon;
             _list.AllowDrop = true;
