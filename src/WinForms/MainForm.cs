@@ -1,7 +1,5 @@
 using OverlayPdfViewer.Core;
-using PdfiumViewer;
 using System.ComponentModel;
-using System.Drawing.Imaging;
 using System.IO;
 
 namespace OverlayPdfViewer.WinForms

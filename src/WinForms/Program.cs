@@ -1,6 +1,3 @@
-using OverlayPdfViewer.Core;
-using System.Windows.Forms;
-
 namespace OverlayPdfViewer.WinForms
 {
     internal static class Program
